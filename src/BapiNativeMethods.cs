@@ -558,13 +558,13 @@ namespace BapiWrapper
                 errorType = (Int32)Marshal.ReadInt32(ptr, 4);
 
                 // Read string errore text 1024 bytes and 1 terminal string "\0"
-                IntPtr ptre = new IntPtr((int)ptr + 8);
+                IntPtr ptre = new IntPtr((long)ptr + 8);
                 // The error text starts at offset 8, after the two integers. PtrToStringAnsi stops
                 // at the first null inside the 1025-byte field.
                 errorText = Marshal.PtrToStringAnsi(ptre);
 
                 // Read string subject of your api function fail.
-                ptre = new IntPtr((int)ptr + 8 + MaxLenErrorText);
+                ptre = new IntPtr((long)ptr + 8 + MaxLenErrorText);
                 // The subject begins right after the whole error-text field, at 8 + 1025 = 1033
                 // bytes, however short the error text actually is.
                 subject = Marshal.PtrToStringAnsi(ptre);
