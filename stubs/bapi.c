@@ -343,6 +343,15 @@ static int connected(const char *name, int kind, struct connection **c)
     return BAPI_OK;
 }
 
+static int close_connection(const char *name, int kind)
+{
+    struct connection *c;
+    int rc = connected(name, kind, &c);
+    if (rc == BAPI_OK)
+        c->kind = CONNECTION_FREE;
+    return rc;
+}
+
 static int highest_message(const char *box)
 {
     DIR *dir = opendir(box);
@@ -374,11 +383,7 @@ int bapiConnect(const char *connectName, int protocol, const char *location, int
 
 int bapiDisconnect(const char *connectName)
 {
-    struct connection *c;
-    int rc = connected(connectName, CONNECTION_MESSAGING, &c);
-    if (rc == BAPI_OK)
-        c->kind = CONNECTION_FREE;
-    return finish(__func__, rc);
+    return finish(__func__, close_connection(connectName, CONNECTION_MESSAGING));
 }
 
 int bapiDeleteMessage(const char *connectName, int messageID)
@@ -924,11 +929,7 @@ int bapiConnectLDAP(const char *connectName, int protocol, const char *location,
 
 int bapiDisconnectLDAP(const char *connectName)
 {
-    struct connection *c;
-    int rc = connected(connectName, CONNECTION_DIRECTORY, &c);
-    if (rc == BAPI_OK)
-        c->kind = CONNECTION_FREE;
-    return finish(__func__, rc);
+    return finish(__func__, close_connection(connectName, CONNECTION_DIRECTORY));
 }
 
 /* Writes the certificate <folder><certName>.pem of the directory as PEM (mode 0) or DER (1). */

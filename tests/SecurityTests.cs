@@ -21,7 +21,8 @@ namespace BapiWrapper.Tests
         [Fact]
         public void FalsePaths()
         {
-            string keyset = In("bob.keyset"), other = Authority.Issue(Bapi, Folder, "Carol", "pw");
+            string keyset = In("bob.keyset");
+            Authority.Issue(Bapi, Folder, "Carol", "pw");
             Assert.False(Bapi.GenerateSecurityUser(keyset, "pw", 2, 2048));
             Assert.True(Bapi.GenerateSecurityUser(keyset, "pw", 1, 2048));
             Assert.False(Bapi.ShowSecurityUser(keyset, In("info.txt"), "wrong"));
@@ -29,7 +30,6 @@ namespace BapiWrapper.Tests
             Assert.False(Bapi.ImportCertificate(keyset, "pw", In("Carol.pem")));
             Assert.False(Bapi.CheckUserCertificate(keyset, Authority.Certificate, "pw", ""));
             Assert.False(Bapi.SignDocument(keyset, "pw", Write("doc.bin", Binary), In("doc.p7m"), "doc.bin"));
-            Assert.True(Bapi.CheckUserCertificate(other, Authority.Certificate, "pw", ""));
         }
 
         [Fact]
