@@ -19,6 +19,7 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/stat.h>
+#include <unistd.h>
 #include <openssl/cms.h>
 #include <openssl/err.h>
 #include <openssl/pem.h>
@@ -155,6 +156,13 @@ static long body_offset(const char *data, long size)
 static long mime_body_offset(const char *data, long size)
 {
     return strncmp(data, "MIME-Version:", 13) == 0 ? body_offset(data, size) : -1;
+}
+
+/* Where the data of a file written by write_document starts: after its MIME header, if any. */
+static long payload_offset(const char *data, long size)
+{
+    long body = mime_body_offset(data, size);
+    return body < 0 ? 0 : body;
 }
 
 /* Copies one line of text, without its line end, cut to fit and null-terminated. */
@@ -457,7 +465,8 @@ int bapiReceiveList(const char *connectName, const char *listFilename)
         highest = highest_message(path);
         for (id = 1; id <= highest; id++) {
             message_path(path, sizeof path, c, id);
-            if (read_file(path, &data, &size) != BAPI_OK)
+            /* A deleted number is a gap in the mailbox, not a failure to record. */
+            if (access(path, R_OK) != 0 || read_file(path, &data, &size) != BAPI_OK)
                 continue;
             body = body_offset(data, size);
             from[0] = subject[0] = 0;
@@ -738,9 +747,7 @@ int bapiUncompressDocument(const char *compressedDoc, const char *document)
     z_stream stream;
     int z = Z_DATA_ERROR, rc = read_file(compressedDoc, &data, &size);
     if (rc == BAPI_OK) {
-        body = mime_body_offset(data, size);
-        if (body < 0)
-            body = 0;
+        body = payload_offset(data, size);
         memset(&stream, 0, sizeof stream);
         out = malloc(capacity = 4 * (size - body) + 64);
         stream.next_in = (Bytef *)data + body;
@@ -790,8 +797,7 @@ static int read_cms(const char *path, CMS_ContentInfo **cms)
     int rc = read_file(path, &data, &size);
     *cms = NULL;
     if (rc == BAPI_OK) {
-        if ((body = mime_body_offset(data, size)) < 0)
-            body = 0;
+        body = payload_offset(data, size);
         der = BIO_new_mem_buf(data + body, size - body);
         if (!(*cms = d2i_CMS_bio(der, NULL)))
             rc = fail(BAPI_ERR_FORMAT, "%s holds no CMS data: %s", path, crypto_error());
