@@ -34,9 +34,10 @@ static class Program
         bapi = new BapiNativeMethods();
 
         int mimeType = 0;
-        bool ok = Report("GetMimeType", bapi.GetMimeType(file, ref mimeType, ""));
+        string nameAttrib = "";
+        bool ok = Report("GetMimeType", bapi.GetMimeType(file, ref mimeType, ref nameAttrib));
         Console.WriteLine("  MIME type " + mimeType);
-        ok = ok && Report("AddMimeheader", bapi.AddMimeheader(file, wrapped, mimeType, Path.GetFileName(file)));
+        ok = ok && Report("AddMimeheader", bapi.AddMimeheader(file, wrapped, mimeType, nameAttrib));
         ok = ok && Report("Connect", bapi.Connect("example", 0, server, 30, user, ""));
         ok = ok && Report("SendMessage", bapi.SendMessage("example", wrapped, user, user, "Example", ""));
         ok = ok && Report("ReceiveList", bapi.ReceiveList("example", list));

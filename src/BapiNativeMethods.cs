@@ -506,7 +506,7 @@ namespace BapiWrapper
         /// <param name="mimeType"></param>
         /// <param name="fileNameAttrib"></param>
         /// <returns></returns>
-        public bool GetMimeType(string fileName, ref Int32 mimeType, string fileNameAttrib)
+        public bool GetMimeType(string fileName, ref Int32 mimeType, ref string fileNameAttrib)
         {
             // Allocates two unmanaged out-buffers: 4 bytes for the integer type and BAPI_MAX_PATH
             // (260) bytes for the name text. The finally block frees both whatever happens.
@@ -538,7 +538,7 @@ namespace BapiWrapper
         /// <param name="fileName"></param>
         /// <returns></returns>
         public bool ReadMimeErrorInfo(ref Int32 errorClass, ref Int32 errorType,
-                                      string errorText, string subject,
+                                      ref string errorText, ref string subject,
                                       string fileName)
         {
             // Memory alocation for a data block

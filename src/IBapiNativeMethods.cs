@@ -53,18 +53,18 @@ namespace BapiWrapper
         [DispId(4)]
         string GetLastErrorMessage(Int32 maxSize);
         /// <summary>
-        /// The ref parameter lets the integer written by the implementation travel back to the
-        /// caller through the dispatch call.
+        /// The ref parameters let the integer and the name attribute written by the implementation
+        /// travel back to the caller through the dispatch call.
         /// </summary>
         [DispId(5)]
-        bool GetMimeType(string fileName, ref Int32 mimeType, string fileNameAttrib);
+        bool GetMimeType(string fileName, ref Int32 mimeType, ref string fileNameAttrib);
         /// <summary>
         /// errorClass and errorType come back to the caller through ref, read from the first eight
-        /// bytes of the native error block.
+        /// bytes of the native error block; errorText and subject come back the same way.
         /// </summary>
         [DispId(6)]
-        bool ReadMimeErrorInfo(ref Int32 errorClass, ref Int32 errorType, string errorText,
-                                string subject, string fileName);
+        bool ReadMimeErrorInfo(ref Int32 errorClass, ref Int32 errorType, ref string errorText,
+                                ref string subject, string fileName);
         [DispId(7)]
         bool AddMimeheader(string bodyFileName, string fileName, Int32 mimeType,
                                   string fileNameAttrib);

@@ -48,7 +48,8 @@ namespace BapiWrapper.Tests
             Assert.True(Bapi.SendMessage("a", Write("a.bin", Binary), "carol", "alice", "Invoice", ""));
             Assert.True(Bapi.ReceiveMessage("a", 1, In("received.txt"), false, outDir, true));
             int errorClass = 0, errorType = 0;
-            Assert.True(Bapi.ReadMimeErrorInfo(ref errorClass, ref errorType, "", "",
+            string errorText = "", subject = "";
+            Assert.True(Bapi.ReadMimeErrorInfo(ref errorClass, ref errorType, ref errorText, ref subject,
                                                Path.Combine(outDir, "1.msg")));
             Assert.Equal(1, errorClass);
             Assert.Equal(1, errorType);

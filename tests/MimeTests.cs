@@ -10,11 +10,13 @@ namespace BapiWrapper.Tests
         public void GetMimeTypeGoesByExtension()
         {
             int mimeType = -1;
-            Assert.True(Bapi.GetMimeType(Write("order.XML", Binary), ref mimeType, ""));
+            string name = "";
+            Assert.True(Bapi.GetMimeType(Write("order.XML", Binary), ref mimeType, ref name));
             Assert.Equal(2, mimeType);
-            Assert.True(Bapi.GetMimeType(Write("order.bin", Binary), ref mimeType, ""));
+            Assert.Equal("order.XML", name);
+            Assert.True(Bapi.GetMimeType(Write("order.bin", Binary), ref mimeType, ref name));
             Assert.Equal(0, mimeType);
-            Assert.False(Bapi.GetMimeType(In("missing.txt"), ref mimeType, ""));
+            Assert.False(Bapi.GetMimeType(In("missing.txt"), ref mimeType, ref name));
         }
 
         [Fact]
@@ -35,9 +37,13 @@ namespace BapiWrapper.Tests
             string report = Write("report.msg", Encoding.ASCII.GetBytes(
                 "From: server\r\nSubject: Invoice\r\nX-Error-Class: 2\r\nX-Error-Type: 7\r\n\r\nRejected\r\n"));
             int errorClass = 0, errorType = 0;
-            Assert.True(Bapi.ReadMimeErrorInfo(ref errorClass, ref errorType, "", "", report));
+            string errorText = "", subject = "";
+            Assert.True(Bapi.ReadMimeErrorInfo(ref errorClass, ref errorType, ref errorText,
+                                               ref subject, report));
             Assert.Equal(2, errorClass);
             Assert.Equal(7, errorType);
+            Assert.Equal("Rejected", errorText);
+            Assert.Equal("Invoice", subject);
         }
 
         [Fact]
@@ -45,9 +51,10 @@ namespace BapiWrapper.Tests
         {
             string plain = Write("plain.bin", Binary);
             int errorClass = 0, errorType = 0;
+            string errorText = "", subject = "";
             Assert.False(Bapi.AddMimeheader(plain, In("out.mime"), 7, "plain.bin"));
             Assert.False(Bapi.RemoveMimeheader(plain, In("body.bin")));
-            Assert.False(Bapi.ReadMimeErrorInfo(ref errorClass, ref errorType, "", "",
+            Assert.False(Bapi.ReadMimeErrorInfo(ref errorClass, ref errorType, ref errorText, ref subject,
                          Write("nohead.msg", Encoding.ASCII.GetBytes("Subject: x\r\n\r\ntext\r\n"))));
         }
     }
