@@ -552,10 +552,10 @@ namespace BapiWrapper
                 bool status = BapiStatusOk(bapiReadMIMEerrorInfo(ptr, fileName));
 
                 // Read integer error class - 4 bytes
-                errorClass = (Int32)Marshal.ReadInt32( ptr, 0 );
+                errorClass = Marshal.ReadInt32( ptr, 0 );
 
                 // Read integer error type - 4 bytes
-                errorType = (Int32)Marshal.ReadInt32(ptr, 4);
+                errorType = Marshal.ReadInt32(ptr, 4);
 
                 // Read string errore text 1024 bytes and 1 terminal string "\0"
                 IntPtr ptre = new IntPtr((long)ptr + 8);
