@@ -490,8 +490,7 @@ namespace BapiWrapper
                 bapiGetLastErrorMessage(ptr, maxSize);
                 // Reads up to the first null byte as ANSI text. A 30-character message in a
                 // 1025-byte buffer yields a 30-character string.
-                string str = Marshal.PtrToStringAnsi(ptr);
-                return str;
+                return Marshal.PtrToStringAnsi(ptr);
             }
             finally
             {
